@@ -31,6 +31,8 @@ namespace Admin
         private static string? FirstOf(params string?[] names)
             => names.FirstOrDefault(s => !string.IsNullOrWhiteSpace(s));
     }
+
+    public sealed record InputCapabilities;
 }
 
 namespace App.Events

@@ -13,6 +13,10 @@ namespace App.Events
     public sealed record FileTransferInfo(int TransferId, string Name, long Size) : global::Admin.InputEvent;
 
     public sealed record TransferRef(int TransferId) : global::Admin.InputEvent;
+
+    public sealed record ControlState(bool Enabled) : global::Admin.InputEvent;
+
+    public sealed record ScreenState(bool Hidden) : global::Admin.InputEvent;
 }
 
 namespace Operations

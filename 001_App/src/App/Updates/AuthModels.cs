@@ -8,7 +8,7 @@ using System;
 
 namespace App.Updates;
 
-public record ClientSession(string Token, string Machine, string User, string Os, string AppVersion, string? Platform = null);
+public record ClientSession(string Token, string Machine, string User, string Os, string AppVersion, string? Platform = null) : Admin.InputEvent;
 
 public record Package(
     string Id,
@@ -26,5 +26,7 @@ public record Package(
 public record Workspace(List<DeviceSummary> Devices, List<Package> Packages, int MaxDevices);
 
 public record DeviceCredential(string DeviceId, string Secret, string OrgName, string Label);
+
+public record DeviceSummary;
 
 public record Profile(string Label, bool Personal = false, string? Platform = null);

@@ -272,3 +272,6 @@ public static class CsvExport
         return StringTable.GetString116() + field.Replace(StringTable.GetString116(), StringTable.GetString164()) + StringTable.GetString116();
     }
 }
+
+/// <summary>An array handed out read-only.</summary>
+public sealed class ReadOnlyArray<T>(T[] items) : System.Collections.ObjectModel.ReadOnlyCollection<T>(items);

@@ -169,3 +169,10 @@ namespace App.Updates
         }
     }
 }
+
+namespace App.Updates
+{
+    /// <summary>What one error report carries to the receiver, and what a spool file holds.</summary>
+    public sealed record ErrorReport(string Service, string Version, string ErrorClass, string Message,
+        string Machine, string User, string Data, string[] Log);
+}
