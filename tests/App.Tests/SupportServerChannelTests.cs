@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
 using a;
 using Admin;
 using App.Events;
@@ -6,19 +7,55 @@ using App.Updates;
 
 namespace App.Tests;
 
-/// <summary>The client's channel against the stand-in server, the technician typing on its console.</summary>
+/// <summary>The client's channel and update calls against the stand-in server, the technician typing on its console.</summary>
 public class SupportServerChannelTests
 {
-    [Fact]
-    public async Task ACheckInGetsACodeAndTheTechniciansLinesArriveAsMessages()
+    /// <summary>Starts the stand-in server on a free loopback port; returns it and what it printed before it listened.</summary>
+    static (Process Server, string Url, List<string> Printed) StartServer(params string[] args)
     {
         string url = "http://127.0.0.1:" + Loopback.FreePort();
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "SupportServer.dll"), "--urls", url }) start.ArgumentList.Add(arg);
-        using var server = Process.Start(start)!;
+        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "SupportServer.dll"), "--urls", url }.Concat(args)) start.ArgumentList.Add(arg);
+        var server = Process.Start(start)!;
+        var printed = new List<string>();
+        while (server.StandardOutput.ReadLine() is { } line && !line.StartsWith("listening")) printed.Add(line);
+        return (server, url, printed);
+    }
+
+    [Fact]
+    public async Task AnUpdateFromTheServerIsVerifiedDownloadedAndSwappedInWithTheFooter()
+    {
+        string dir = Loopback.TempDir();
+        string installer = Path.Combine(dir, "setup.bin"), exe = Path.Combine(dir, "SelveVik.exe");
+        File.WriteAllBytes(installer, RandomNumberGenerator.GetBytes(5000));
+        File.WriteAllText(exe, "old");
+        var (server, url, printed) = StartServer("--installer", installer, "--version", "3.1.0");
         try
         {
-            while (server.StandardOutput.ReadLine() is { } line && !line.StartsWith("listening")) { }
+            string key = printed.Single(line => line.Contains("UpdateSigningKey")).Split(' ').Last();
+            using var http = UpdateDownloader.CreateHttpClient();
+            var package = await UpdateDownloader.FetchManifestAsync(url, "SelveVik", new Version(3, 0), key, http);
+            Assert.Equal(new Version(3, 1, 0), package!.Version);
+            string staged = ExecutableSwapper.CreateTempFilePath(exe, package.Version, "SelveVik");
+            await UpdateDownloader.DownloadPackageAsync(package, staged, null, http);
+            var footer = new Footer(url, "org-key", "Brand");
+            ExecutableSwapper.ReplaceExecutable("SelveVik", exe, staged, footer);
+            Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(exe)[..5000]);
+            Assert.Equal(footer, FooterReader.Read(exe));
+        }
+        finally
+        {
+            server.Kill(true);
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public async Task ACheckInGetsACodeAndTheTechniciansLinesArriveAsMessages()
+    {
+        var (server, url, _) = StartServer();
+        try
+        {
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
             using var channel = await SocketChannel.ConnectAsync(url, timeout.Token);
             async Task<ProtocolMessage?> Type(string line)

@@ -2,7 +2,6 @@
  * Sealed positional record whose four constructor parameters become init-only properties.
  */
 using System;
-using SelveVik.Shared;
 
 namespace App.Chat;
 

@@ -6,6 +6,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Admin;
 using B;
 using SelveVik.Support;
 using SelveVik.Support.Services;
@@ -15,7 +16,7 @@ namespace App.Chat;
 internal sealed partial class UpdateChecker
 {
     private readonly SupportEngine _engine;
-    private readonly SupportConfig _config;
+    private readonly ServerConnection _config;
     private readonly System.Windows.Threading.Dispatcher _ui;
     private readonly Action _restart;
     /// <summary>
@@ -26,7 +27,7 @@ internal sealed partial class UpdateChecker
     internal static TimeSpan RetryDelay = TimeSpan.FromSeconds(45);
     internal static TimeSpan CheckInterval = TimeSpan.FromMinutes(30);
 
-    public UpdateChecker(SupportEngine engine, SupportConfig config, System.Windows.Threading.Dispatcher ui, Action restart)
+    public UpdateChecker(SupportEngine engine, ServerConnection config, System.Windows.Threading.Dispatcher ui, Action restart)
     {
         _engine = engine;
         _config = config;
@@ -78,6 +79,6 @@ internal sealed partial class UpdateChecker
     {
         if (_engine.Paused) return false;
         // Ended also counts as busy, so a finished session still postpones checks.
-        return _engine.Phase is Phase.Connecting or Phase.AwaitingConsent or Phase.InSession or Phase.Ended;
+        return _engine.Phase is Phase.Connecting or Phase.Requesting or Phase.InSession or Phase.Ended;
     }
 }

@@ -1,9 +1,6 @@
 /*
  * Declares only the Phase enum; its implicit values run from 0 for Welcome to 9 for Fatal.
  */
-using SelveVik.Shared;
-using SelveVik.Support.Models;
-using SelveVik.UI.Routers;
 
 
 namespace SelveVik.Support.Services;

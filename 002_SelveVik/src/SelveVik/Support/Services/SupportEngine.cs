@@ -23,13 +23,13 @@ namespace SelveVik.Support.Services
 {
 	internal sealed partial class SupportEngine : ObservableObject
 	{
-		private readonly global::B.SupportConfig config;
+		private readonly global::Admin.ServerConnection config;
 
 		/// <summary>
 		/// Null means end-user mode. A non-null value makes IsAgent true and skips loading and
 		/// saving the customer name.
 		/// </summary>
-		private readonly DeviceCredentials credentials;
+		private readonly global::App.Updates.DeviceCredential credentials;
 
 		private readonly Dispatcher dispatcher;
 
@@ -120,7 +120,7 @@ namespace SelveVik.Support.Services
 		/// In end-user mode the saved customer name is restored at construction. OrgName starts as
 		/// the configured brand.
 		/// </summary>
-		public SupportEngine(global::B.SupportConfig config, Dispatcher ui, DeviceCredentials agent = null)
+		public SupportEngine(global::Admin.ServerConnection config, Dispatcher ui, global::App.Updates.DeviceCredential agent = null)
 		{
 			this.config = config;
 			dispatcher = ui;
@@ -143,7 +143,17 @@ namespace SelveVik.Support.Services
 			}
 		}
 
-		public string CustomerName => customerName;
+		public string CustomerName
+		{
+			get
+			{
+				return customerName;
+			}
+			set
+			{
+				Set(ref customerName, value, "CustomerName");
+			}
+		}
 
 		public bool IsAgent => credentials != null;
 
@@ -186,6 +196,21 @@ namespace SelveVik.Support.Services
 		}
 
 		public event Action Revoked;
+
+		/// <summary>
+		/// The name saved by SaveCustomerName, or empty when none is saved or it cannot be read.
+		/// </summary>
+		private static string LoadCustomerName()
+		{
+			try
+			{
+				return File.Exists(CustomerNameFile) ? File.ReadAllText(CustomerNameFile) : StringTable.TextEntry35();
+			}
+			catch
+			{
+				return StringTable.TextEntry35();
+			}
+		}
 
 		/// <summary>
 		/// An empty name deletes the file, so an old name is not restored next time. All I/O errors
@@ -286,7 +311,7 @@ namespace SelveVik.Support.Services
 		}
 
 		/// <summary>
-		/// DisplayCode is raised only when Code actually changed, so bindings on the derived value
+		/// CodeDisplay is raised only when Code actually changed, so bindings on the derived value
 		/// refresh with it.
 		/// </summary>
 		public string Code
@@ -299,7 +324,7 @@ namespace SelveVik.Support.Services
 			{
 				if (Set(ref code, value, "Code"))
 				{
-					Raise("DisplayCode");
+					Raise("CodeDisplay");
 				}
 			}
 		}
@@ -480,7 +505,7 @@ namespace SelveVik.Support.Services
 			pendingSessionId = null;
 			Phase = (accept ? Phase.Starting : Phase.Ready);
 			Notice = StringTable.TextEntry35();
-			SendAsync(new global::B.ChatReply(sessionId, accept));
+			SendAsync(new global::App.Events.SessionAcceptance(sessionId, accept));
 			if (accept)
 			{
 				StartTimeoutAsync();
@@ -721,7 +746,7 @@ namespace SelveVik.Support.Services
 		/// Sends only while the channel is open. Exceptions are swallowed, so a message sent during
 		/// a reconnect is silently dropped.
 		/// </summary>
-		private async Task SendAsync(global::a.ConnectionMessage message)
+		private async Task SendAsync(global::Admin.ProtocolMessage message)
 		{
 			try
 			{
