@@ -47,6 +47,9 @@ public class LibraryTests
     [Fact]
     public void TheSigningKeyComesFromTheBuildAndWaitArgumentsNeedTwoValues()
     {
+        var metadata = typeof(SigningKey).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
+            .Cast<System.Reflection.AssemblyMetadataAttribute>();
+        Assert.Equal("", metadata.Single(m => m.Key == "RemoteShared.UpdateSigningKey").Value);
         Assert.Equal("", SigningKey.PublicKey);
         Assert.True(ParentWaitHandler.HasWaitArguments(["x", StringTable.GetString202(), "12", "token"]));
         Assert.False(ParentWaitHandler.HasWaitArguments([StringTable.GetString202(), "12"]));

@@ -53,12 +53,16 @@ namespace SelveVik.Support.Services
 		}
 
 		/// <summary>
-		/// Forgets the saved customer name, before the program is removed.
+		/// Forgets the customer's name, and in end-user mode the saved one, before the program is
+		/// removed.
 		/// </summary>
 		public void Remove()
 		{
 			CustomerName = StringTable.TextEntry35();
-			SaveCustomerName();
+			if (credentials == null)
+			{
+				SaveCustomerName();
+			}
 		}
 
 		/// <summary>
