@@ -9,7 +9,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -29,9 +28,9 @@ namespace SelveVik.Support.Services
 		private static readonly TimeSpan ReconnectDelay = TimeSpan.FromSeconds(10.0);
 
 		/// <summary>
-		/// The code in groups of three, as the customer reads it out.
+		/// The code as the window shows it and Copy puts on the clipboard.
 		/// </summary>
-		public string CodeDisplay => string.Join(" ", Code.Chunk(3).Select(group => new string(group)));
+		public string CodeDisplay => Code;
 
 		/// <summary>
 		/// What the technician sees as this computer's name: the customer's name, else an agent's
