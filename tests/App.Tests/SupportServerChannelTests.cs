@@ -77,6 +77,13 @@ public class SupportServerChannelTests
             var script = Assert.IsType<Operations.ScriptRunRequest>(await Type("adminscript Flush cmd ipconfig /flushdns"));
             Assert.Equal(("Flush", "cmd", "ipconfig /flushdns", true), (script.Name, script.Shell, script.Script, script.Admin));
 
+            string sent = Path.Combine(Loopback.TempDir(), "notes.txt");
+            File.WriteAllText(sent, "from the technician");
+            var offer = Assert.IsType<FileTransferInfo>(await Type("file " + sent));
+            Assert.Equal(("notes.txt", 19L), (offer.Name, offer.Size));
+            using (var http = new HttpClient())
+                Assert.Equal("from the technician", await http.GetStringAsync(SocketChannel.FileUri(url, offer.TransferId)));
+
             await channel.A(new TextMessage2("customer left"), timeout.Token);
             Assert.IsType<TextMessage2>(await channel.ReceiveAsync(timeout.Token));
             Assert.IsType<EmptyMessage2>(await Type("revoke"));
