@@ -21,6 +21,7 @@ public sealed class SocketChannel : IDisposable
 
     private readonly WebSocket socket;
     private readonly SemaphoreSlim sendLock = new(1, 1);
+    private readonly byte[] receiveBuffer = new byte[16 * 1024];
 
     public SocketChannel(WebSocket socket) => this.socket = socket;
 
@@ -73,18 +74,17 @@ public sealed class SocketChannel : IDisposable
     /// <summary>The next message, or null once the channel is closed.</summary>
     public async Task<ProtocolMessage?> ReceiveAsync(CancellationToken cancellationToken)
     {
-        var buffer = new byte[16 * 1024];
         using var frame = new MemoryStream();
         while (IsOpen)
         {
-            var result = await socket.ReceiveAsync(buffer, cancellationToken).ConfigureAwait(false);
+            var result = await socket.ReceiveAsync(receiveBuffer, cancellationToken).ConfigureAwait(false);
             if (result.MessageType == WebSocketMessageType.Close)
             {
                 if (socket.State == WebSocketState.CloseReceived)
                     await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).ConfigureAwait(false);
                 return null;
             }
-            frame.Write(buffer, 0, result.Count);
+            frame.Write(receiveBuffer, 0, result.Count);
             if (!result.EndOfMessage) continue;
             if (JsonHelper.FromUtf8Bytes(frame.ToArray()) is { } message) return message;
             frame.SetLength(0);
