@@ -54,6 +54,7 @@ public class SupportServerChannelTests
     public async Task ACheckInGetsACodeAndTheTechniciansLinesArriveAsMessages()
     {
         var (server, url, _) = StartServer();
+        string files = Loopback.TempDir();
         try
         {
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
@@ -77,7 +78,7 @@ public class SupportServerChannelTests
             var script = Assert.IsType<Operations.ScriptRunRequest>(await Type("adminscript Flush cmd ipconfig /flushdns"));
             Assert.Equal(("Flush", "cmd", "ipconfig /flushdns", true), (script.Name, script.Shell, script.Script, script.Admin));
 
-            string sent = Path.Combine(Loopback.TempDir(), "notes.txt");
+            string sent = Path.Combine(files, "notes.txt");
             File.WriteAllText(sent, "from the technician");
             var offer = Assert.IsType<FileTransferInfo>(await Type("file " + sent));
             Assert.Equal(("notes.txt", 19L), (offer.Name, offer.Size));
@@ -95,6 +96,7 @@ public class SupportServerChannelTests
         finally
         {
             server.Kill(true);
+            Directory.Delete(files, true);
         }
     }
 }
