@@ -277,7 +277,7 @@ public sealed class ScreenFrame
             // the next check.
             int length = (int)BinaryPrimitives.ReadUInt32LittleEndian(span.Slice(offset));
             offset += 4;
-            if (length < 0 || offset + length > data.Length) return null;
+            if (length < 0 || length > data.Length - offset) return null;
             // AsMemory wraps data without copying, so every decoded JPEG shares the caller's
             // array.
             rects.Add(new DirtyRect(left, top, width, height, data.AsMemory(offset, length)));

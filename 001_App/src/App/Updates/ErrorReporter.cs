@@ -108,7 +108,7 @@ namespace App.Updates
         /// <summary>
         /// At most five files per call. Passing false to PostReportAsync avoids spooling a second
         /// copy of a file that is still on disk. A file that deserializes to null is left in place,
-        /// and an exception stops the whole pass.
+        /// one that is not valid JSON is deleted, and any other exception stops the whole pass.
         /// </summary>
         public static async Task SendStoredReports()
         {
@@ -118,7 +118,9 @@ namespace App.Updates
                 List<string> files = [.. Directory.EnumerateFiles(spoolDir, StringTable.GetString175()).Take(5)];
                 foreach (string file in files)
                 {
-                    ErrorReport? report = JsonSerializer.Deserialize<ErrorReport>(await File.ReadAllTextAsync(file), JsonHelper.JsonOptions);
+                    ErrorReport? report;
+                    try { report = JsonSerializer.Deserialize<ErrorReport>(await File.ReadAllTextAsync(file), JsonHelper.JsonOptions); }
+                    catch (JsonException) { File.Delete(file); continue; } // a half-written file can never be sent
                     if (report is not null && await PostReportAsync(report, false)) File.Delete(file);
                 }
             }
