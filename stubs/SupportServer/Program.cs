@@ -1,7 +1,7 @@
 /*
  * Stand-in for the support service, which is not part of this source: the support server, the
  * update server and the error-report receiver, in one small program for loopback runs. It speaks
- * the client's own wire (001_App): the support channel, where a technician's part is typed on
+ * the client's own wire (App): the support channel, where a technician's part is typed on
  * this console; the signed update manifest and installer; the error-report receiver; the files
  * it sends. Start it with --urls http://127.0.0.1:PORT, and for updates with
  * --installer FILE --version X.Y.Z [--product NAME].
