@@ -8,8 +8,8 @@
  */
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using a;
 using Admin;
+using App.Channel;
 using App.Events;
 using App.Resources;
 using App.Updates;

@@ -1,6 +1,6 @@
 using System.Net;
 using System.Net.WebSockets;
-using a;
+using App.Channel;
 using App.Events;
 
 namespace App.Tests;

@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
-using a;
 using Admin;
+using App.Channel;
 using App.Events;
 using App.Updates;
 

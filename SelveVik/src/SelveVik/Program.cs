@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using App.Chat;
 using App.Updates;
-using B;
 using SelveVik.Support;
 using SelveVik.Support.Services;
 

@@ -9,7 +9,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using App.Updates;
-using B;
+using SelveVik;
 
 namespace App.Chat;
 

@@ -7,7 +7,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Admin;
-using B;
+using SelveVik;
 using SelveVik.Support;
 using SelveVik.Support.Services;
 

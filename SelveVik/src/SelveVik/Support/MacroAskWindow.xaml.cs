@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Media;
-using a;
+using App.Channel;
 using Brushes = System.Windows.Media.Brushes;
 
 namespace SelveVik.Support

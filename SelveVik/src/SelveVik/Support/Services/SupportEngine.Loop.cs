@@ -12,13 +12,12 @@ using System.IO;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using a;
 using Admin;
+using App.Channel;
 using App.Chat;
 using App.Events;
 using App.Formatting;
 using App.Updates;
-using B;
 using Operations;
 
 namespace SelveVik.Support.Services

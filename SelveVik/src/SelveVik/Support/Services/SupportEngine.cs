@@ -43,7 +43,7 @@ namespace SelveVik.Support.Services
 
 		private bool unattendedSession;
 
-		private global::a.SocketChannel channel;
+		private global::App.Channel.SocketChannel channel;
 
 		private RemoteSession session;
 
@@ -76,7 +76,7 @@ namespace SelveVik.Support.Services
 		/// </summary>
 		private int macroNoticeVersion;
 
-		private Func<global::a.MacroRequest, Task<bool>> macroAsker;
+		private Func<global::App.Channel.MacroRequest, Task<bool>> macroAsker;
 
 		private Func<string, Task<bool>> fullControlAsker;
 
@@ -256,7 +256,7 @@ namespace SelveVik.Support.Services
 		{
 			try
 			{
-				global::a.SocketChannel current = channel;
+				global::App.Channel.SocketChannel current = channel;
 				if (current != null && current.IsOpen)
 				{
 					await channel.A(WebSocketCloseStatus.NormalClosure, null);
@@ -618,7 +618,7 @@ namespace SelveVik.Support.Services
 			MacroNotice = text;
 		}
 
-		public Func<global::a.MacroRequest, Task<bool>> MacroAsker
+		public Func<global::App.Channel.MacroRequest, Task<bool>> MacroAsker
 		{
 			get
 			{
@@ -661,9 +661,9 @@ namespace SelveVik.Support.Services
 		/// <summary>
 		/// Same two-level await as AskFullControlAsync. With no asker set the macro is refused.
 		/// </summary>
-		private async Task<bool> AskMacroAsync(global::a.MacroRequest request)
+		private async Task<bool> AskMacroAsync(global::App.Channel.MacroRequest request)
 		{
-			Func<global::a.MacroRequest, Task<bool>> asker = MacroAsker;
+			Func<global::App.Channel.MacroRequest, Task<bool>> asker = MacroAsker;
 			if (asker == null)
 			{
 				return false;
@@ -675,7 +675,7 @@ namespace SelveVik.Support.Services
 		/// Maps each known state to a table prefix followed by the macro name. Unknown states get
 		/// the default text. Five of the seven states also schedule a clear 12 s later.
 		/// </summary>
-		private void ShowMacroState(global::a.ChannelState macroState)
+		private void ShowMacroState(global::App.Channel.ChannelState macroState)
 		{
 			string text;
 			string state = macroState.State;
@@ -750,7 +750,7 @@ namespace SelveVik.Support.Services
 		{
 			try
 			{
-				global::a.SocketChannel current = channel;
+				global::App.Channel.SocketChannel current = channel;
 				if (current != null && current.IsOpen)
 				{
 					await channel.A(message, default(CancellationToken));

@@ -2,7 +2,7 @@
  * A script request as the customer is asked about it, and a script request's state as the
  * window shows it.
  */
-namespace a;
+namespace App.Channel;
 
 /// <summary>
 /// Custom is a script the technician wrote rather than one from their catalog; ScriptPreview is

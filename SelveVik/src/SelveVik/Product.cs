@@ -5,7 +5,7 @@
 using System.Reflection;
 using App.Updates;
 
-namespace B;
+namespace SelveVik;
 
 internal static class Product
 {

@@ -9,7 +9,7 @@ using System.Net.WebSockets;
 using Admin;
 using App.Updates;
 
-namespace a;
+namespace App.Channel;
 
 public sealed class SocketChannel : IDisposable
 {
