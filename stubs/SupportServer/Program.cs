@@ -75,7 +75,7 @@ app.Map(SocketChannel.ChannelPath, async (HttpContext context) =>
             case ClientSession session when client is null:
                 if (session.Token.Length == 0 || refused.ContainsKey(session.Token))
                 {
-                    await channel.A(new EmptyMessage2(), default);
+                    await channel.SendAsync(new EmptyMessage2(), default);
                     Console.WriteLine("   check-in refused");
                     continue;
                 }
@@ -83,7 +83,7 @@ app.Map(SocketChannel.ChannelPath, async (HttpContext context) =>
                 do code = RandomNumberGenerator.GetInt32(100_000, 1_000_000).ToString();
                 while (!clients.TryAdd(code, client = new Client(channel, code, session.Token)));
                 current = client;
-                await channel.A(new ClientCredentials(Guid.NewGuid().ToString("N"), code, org), default);
+                await channel.SendAsync(new ClientCredentials(Guid.NewGuid().ToString("N"), code, org), default);
                 Console.WriteLine($"   checked in as {code}; typed lines now go to this client");
                 break;
             case SessionAcceptance answer when client is not null && answer.SessionId == client.SessionId:
@@ -93,7 +93,7 @@ app.Map(SocketChannel.ChannelPath, async (HttpContext context) =>
             case TextMessage2 end when client?.Live == true:
                 client.Live = false;
                 client.SessionId = null;
-                await channel.A(new TextMessage2("The session was ended: " + end.Text), default);
+                await channel.SendAsync(new TextMessage2("The session was ended: " + end.Text), default);
                 break;
         }
     }
@@ -163,7 +163,7 @@ while (Console.ReadLine() is { } line)
         Console.WriteLine("   not understood: " + line);
         continue;
     }
-    await to.Channel.A(send, default);
+    await to.Channel.SendAsync(send, default);
     Console.WriteLine($"-> {to.Code}: {JsonHelper.ToJson(send)}");
 }
 await app.WaitForShutdownAsync();

@@ -24,15 +24,15 @@ public class SocketChannelTests
 
         using var client = await SocketChannel.ConnectAsync(server.Url, default);
         var peer = await serverSide.Task;
-        await client.A(new DisplayRequest("Anna", "Org"), default);
+        await client.SendAsync(new DisplayRequest("Anna", "Org"), default);
         Assert.Equal(new DisplayRequest("Anna", "Org"), await peer.ReceiveAsync(default));
 
         await (await raw.Task).SendAsync("{\"type\":\"Unknown\"}"u8.ToArray(), WebSocketMessageType.Binary, true, default);
-        await peer.A(new ClientCredentials("c", new string('7', 40_000), "Org"), default);
+        await peer.SendAsync(new ClientCredentials("c", new string('7', 40_000), "Org"), default);
         Assert.Equal(new ClientCredentials("c", new string('7', 40_000), "Org"), await client.ReceiveAsync(default));
 
         var closed = client.ReceiveAsync(default);
-        await peer.A(WebSocketCloseStatus.NormalClosure, null);
+        await peer.CloseAsync(WebSocketCloseStatus.NormalClosure, null);
         Assert.Null(await closed);
         Assert.False(client.IsOpen);
     }

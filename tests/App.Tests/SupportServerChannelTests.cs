@@ -65,13 +65,13 @@ public class SupportServerChannelTests
                 return await channel.ReceiveAsync(timeout.Token);
             }
 
-            await channel.A(new ClientSession("org-key", "PC1", "anna", "Windows", "1.0.0"), timeout.Token);
+            await channel.SendAsync(new ClientSession("org-key", "PC1", "anna", "Windows", "1.0.0"), timeout.Token);
             var credentials = Assert.IsType<ClientCredentials>(await channel.ReceiveAsync(timeout.Token));
             Assert.Matches("^[0-9]{6}$", credentials.Code);
 
             var request = Assert.IsType<SessionRequest>(await Type("request Tom"));
             Assert.Equal("Tom", request.TechName);
-            await channel.A(new SessionAcceptance(request.SessionId, true), timeout.Token);
+            await channel.SendAsync(new SessionAcceptance(request.SessionId, true), timeout.Token);
             Assert.Equal(new SessionAcceptance(request.SessionId, true), await Type("start"));
             Assert.Equal(new AddressedMessage("Technician", "hello there"), await Type("chat hello there"));
             Assert.Equal(new ControlState(true), await Type("control"));
@@ -85,12 +85,12 @@ public class SupportServerChannelTests
             using (var http = new HttpClient())
                 Assert.Equal("from the technician", await http.GetStringAsync(SocketChannel.FileUri(url, offer.TransferId)));
 
-            await channel.A(new TextMessage2("customer left"), timeout.Token);
+            await channel.SendAsync(new TextMessage2("customer left"), timeout.Token);
             Assert.IsType<TextMessage2>(await channel.ReceiveAsync(timeout.Token));
             Assert.IsType<EmptyMessage2>(await Type("revoke"));
 
             using var again = await SocketChannel.ConnectAsync(url, timeout.Token);
-            await again.A(new ClientSession("org-key", "PC1", "anna", "Windows", "1.0.0"), timeout.Token);
+            await again.SendAsync(new ClientSession("org-key", "PC1", "anna", "Windows", "1.0.0"), timeout.Token);
             Assert.IsType<EmptyMessage2>(await again.ReceiveAsync(timeout.Token));
         }
         finally

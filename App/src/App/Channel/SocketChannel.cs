@@ -54,7 +54,7 @@ public sealed class SocketChannel : IDisposable
     }
 
     /// <summary>Sends one message as one binary frame.</summary>
-    public async Task A(ProtocolMessage message, CancellationToken cancellationToken)
+    public async Task SendAsync(ProtocolMessage message, CancellationToken cancellationToken)
     {
         await sendLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
@@ -68,7 +68,7 @@ public sealed class SocketChannel : IDisposable
     }
 
     /// <summary>Closes the channel with the given status.</summary>
-    public Task A(WebSocketCloseStatus status, string? description) =>
+    public Task CloseAsync(WebSocketCloseStatus status, string? description) =>
         socket.CloseAsync(status, description, CancellationToken.None);
 
     /// <summary>The next message, or null once the channel is closed.</summary>

@@ -32,10 +32,10 @@ namespace App.Updates
         /// GetAssemblyVersion yields 0.0 when the entry assembly has no version, so such builds
         /// count as preview and never auto-update.
         /// </summary>
-        public static bool IsPreviewVersion(Version aa) => aa.Major == 0;
+        public static bool IsPreviewVersion(Version version) => version.Major == 0;
 
-        public static bool CanAutoUpdate(Version ab) =>
-            !IsPreviewVersion(ab) && SigningKey.Available && Environment.GetEnvironmentVariable(StringTable.GetString185()) != StringTable.GetString186();
+        public static bool CanAutoUpdate(Version version) =>
+            !IsPreviewVersion(version) && SigningKey.Available && Environment.GetEnvironmentVariable(StringTable.GetString185()) != StringTable.GetString186();
 
         /// <summary>
         /// A non-empty environment variable overrides the default folder under local application
@@ -68,7 +68,7 @@ namespace App.Updates
                 using var _ = new FileStream(aside, FileMode.Create, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose);
                 return aside;
             }
-            catch (Exception aa) when ( aa is IOException or UnauthorizedAccessException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 var backup = Path.Combine(fallbackRoot ?? FallbackRoot, wrapperFolder);
                 Directory.CreateDirectory(backup);
@@ -88,7 +88,7 @@ namespace App.Updates
             // file propagates rather than triggering the fallback.
             if (footer != null)
                 using (var staging = new FileStream(stagedPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
-                    FooterWriter.A(staging, footer);
+                    FooterWriter.Append(staging, footer);
 
             string exeDir = Path.GetDirectoryName(currentExe)!;
             string stagedFull = Path.GetFullPath(stagedPath);
@@ -145,20 +145,20 @@ namespace App.Updates
         /// delete and retries the move. Exceptions other than I/O and permission errors escape
         /// immediately.
         /// </summary>
-        public static void RestoreExecutable(ExecutableBackup aa)
+        public static void RestoreExecutable(ExecutableBackup backup)
         {
             for (int attempt = 0; attempt < 10; attempt++)
             {
                 try
                 {
-                    if (aa.InPlace && aa.BackupPath != null)
+                    if (backup.InPlace && backup.BackupPath != null)
                     {
-                        if (File.Exists(aa.ExePath))
-                            File.Delete(aa.ExePath);
-                        File.Move(aa.BackupPath, aa.OriginalPath);
+                        if (File.Exists(backup.ExePath))
+                            File.Delete(backup.ExePath);
+                        File.Move(backup.BackupPath, backup.OriginalPath);
                     }
-                    else if (File.Exists(aa.ExePath))
-                        File.Delete(aa.ExePath);
+                    else if (File.Exists(backup.ExePath))
+                        File.Delete(backup.ExePath);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {

@@ -21,7 +21,7 @@ public static class FooterWriter
     internal static readonly byte[] Marker = "SVFOOT01"u8.ToArray();
 
     /// <summary>Appends the footer at the end of the stream.</summary>
-    public static void A(Stream stream, Footer footer)
+    public static void Append(Stream stream, Footer footer)
     {
         byte[] json = JsonSerializer.SerializeToUtf8Bytes(footer, JsonHelper.JsonOptions);
         byte[] length = new byte[4];

@@ -14,26 +14,26 @@ namespace App.Updates
         /// The flag needs at least two arguments after it: the process id at +1 and the token at
         /// +2.
         /// </summary>
-        public static bool HasWaitArguments(string[] aa) =>
-            Array.IndexOf(aa, StringTable.GetString202()) >= 0
-            && Array.IndexOf(aa, StringTable.GetString202()) + 2 < aa.Length;
+        public static bool HasWaitArguments(string[] args) =>
+            Array.IndexOf(args, StringTable.GetString202()) >= 0
+            && Array.IndexOf(args, StringTable.GetString202()) + 2 < args.Length;
 
-        public static void WaitForParentExit(string[] aa)
+        public static void WaitForParentExit(string[] args)
         {
-            if (!HasWaitArguments(aa) || !OperatingSystem.IsWindows()) return;
-            int i = Array.IndexOf(aa, StringTable.GetString202());
+            if (!HasWaitArguments(args) || !OperatingSystem.IsWindows()) return;
+            int i = Array.IndexOf(args, StringTable.GetString202());
             // The event is set before waiting so the parent, which polls for it, can go on to
             // exit; in the other order both would stall until their timeouts.
             try
             {
-                using var ready = EventWaitHandle.OpenExisting(StringTable.GetString203() + aa[i + 2]);
+                using var ready = EventWaitHandle.OpenExisting(StringTable.GetString203() + args[i + 2]);
                 ready.Set();
             }
             catch (Exception ex) { FileLogger.LogInfo(StringTable.GetString204() + ex.Message); }
 
             try
             {
-                if (int.TryParse(aa[i + 1], out int pid))
+                if (int.TryParse(args[i + 1], out int pid))
                 {
                     using var p = System.Diagnostics.Process.GetProcessById(pid);
                     p.WaitForExit(30000);

@@ -166,7 +166,7 @@ namespace SelveVik.Support.Services
 		private async Task<bool> ConnectAndReadAsync(CancellationToken token)
 		{
 			channel = await SocketChannel.ConnectAsync(config.Server, token);
-			await channel.A(new ClientSession(credentials?.Secret ?? config.OrgKey ?? StringTable.TextEntry35(), Environment.MachineName, Environment.UserName, GetWindowsName(), Product.Version, "windows"), token);
+			await channel.SendAsync(new ClientSession(credentials?.Secret ?? config.OrgKey ?? StringTable.TextEntry35(), Environment.MachineName, Environment.UserName, GetWindowsName(), Product.Version, "windows"), token);
 			while (await channel.ReceiveAsync(token) is ProtocolMessage message)
 			{
 				switch (message)

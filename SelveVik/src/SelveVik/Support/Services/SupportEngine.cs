@@ -259,7 +259,7 @@ namespace SelveVik.Support.Services
 				global::App.Channel.SocketChannel current = channel;
 				if (current != null && current.IsOpen)
 				{
-					await channel.A(WebSocketCloseStatus.NormalClosure, null);
+					await channel.CloseAsync(WebSocketCloseStatus.NormalClosure, null);
 				}
 			}
 			catch
@@ -753,7 +753,7 @@ namespace SelveVik.Support.Services
 				global::App.Channel.SocketChannel current = channel;
 				if (current != null && current.IsOpen)
 				{
-					await channel.A(message, default(CancellationToken));
+					await channel.SendAsync(message, default(CancellationToken));
 				}
 			}
 			catch
