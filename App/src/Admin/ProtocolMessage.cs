@@ -1,7 +1,7 @@
 /*
  * The one base of every message on the support channel. JsonHelper reads and writes it
  * polymorphically: a "type" property names the record, and every message record is registered
- * here. InputEvent is the same base under the name the message records use.
+ * here.
  */
 using System.Text.Json.Serialization;
 using App.Events;
@@ -28,5 +28,3 @@ namespace Admin;
 [JsonDerivedType(typeof(CatalogState), nameof(CatalogState))]
 [JsonDerivedType(typeof(ScriptRunRequest), nameof(ScriptRunRequest))]
 public abstract record ProtocolMessage;
-
-public abstract record InputEvent : ProtocolMessage;

@@ -37,11 +37,11 @@ namespace Admin
 
 namespace App.Events
 {
-    public sealed record ClientCredentials(string ClientId, string Code, string OrgName) : Admin.InputEvent;
-    public sealed record CodeRequest(string Code) : Admin.InputEvent;
-    public sealed record SessionRequest(string SessionId, string TechName, string OrgName, string? ContinuesFrom = null) : Admin.InputEvent;
+    public sealed record ClientCredentials(string ClientId, string Code, string OrgName) : Admin.ProtocolMessage;
+    public sealed record CodeRequest(string Code) : Admin.ProtocolMessage;
+    public sealed record SessionRequest(string SessionId, string TechName, string OrgName, string? ContinuesFrom = null) : Admin.ProtocolMessage;
 
-    public sealed record DisplayRequest(string DisplayName, string OrgName) : Admin.InputEvent;
+    public sealed record DisplayRequest(string DisplayName, string OrgName) : Admin.ProtocolMessage;
 
-    public sealed record SessionAcceptance(string SessionId, bool Accept) : Admin.InputEvent;
+    public sealed record SessionAcceptance(string SessionId, bool Accept) : Admin.ProtocolMessage;
 }

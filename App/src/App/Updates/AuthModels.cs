@@ -8,7 +8,7 @@ using System;
 
 namespace App.Updates;
 
-public record ClientSession(string Token, string Machine, string User, string Os, string AppVersion, string? Platform = null) : Admin.InputEvent;
+public record ClientSession(string Token, string Machine, string User, string Os, string AppVersion, string? Platform = null) : Admin.ProtocolMessage;
 
 public record Package(
     string Id,
