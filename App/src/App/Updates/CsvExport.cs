@@ -245,15 +245,15 @@ public static class CsvExport
         return csv.ToString();
     }
     /// <summary>Pairs of connection-log values and their display labels.</summary>
-    public static readonly IReadOnlyList<(string, string)> KeyLabelPairs = new ReadOnlyArray<(string, string)>(new (string, string)[]
-    {
+    public static readonly IReadOnlyList<(string, string)> KeyLabelPairs =
+    [
         (StringTable.GetString41(), StringTable.GetString165()),
         (StringTable.GetString68(), StringTable.GetString166()),
         (StringTable.GetString67(), StringTable.GetString167()),
         (StringTable.GetString69(), StringTable.GetString168()),
         (StringTable.GetString66(), StringTable.GetString169()),
         (StringTable.GetString65(), StringTable.GetString170())
-    });
+    ];
     /// <summary>Returns the display label for a value; unknown values pass through unchanged.</summary>
     public static string LookupDisplayName(string key) =>
         KeyLabelPairs.FirstOrDefault(pair => pair.Item1 == key).Item2 ?? key;
@@ -272,6 +272,3 @@ public static class CsvExport
         return StringTable.GetString116() + field.Replace(StringTable.GetString116(), StringTable.GetString164()) + StringTable.GetString116();
     }
 }
-
-/// <summary>An array handed out read-only.</summary>
-public sealed class ReadOnlyArray<T>(T[] items) : System.Collections.ObjectModel.ReadOnlyCollection<T>(items);

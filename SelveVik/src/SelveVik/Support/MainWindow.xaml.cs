@@ -42,8 +42,8 @@ namespace SelveVik.Support
             BrandText.Text = engine.Brand;
             _engine.PropertyChanged += OnEngineChanged;
             CustomerNameBox.Text = engine.CustomerName;
-            // The Exit button is offered only when StringQuoter.Possible is true.
-            ExitButton.Visibility = StringQuoter.Possible ? Visibility.Visible : Visibility.Collapsed;
+            // The Exit button is offered only when ExitHelper.Possible is true.
+            ExitButton.Visibility = ExitHelper.Possible ? Visibility.Visible : Visibility.Collapsed;
             // The first layout runs on Loaded without animation; later Phase notifications
             // animate.
             Loaded += (_, _) => ApplyPhase(false);
@@ -197,7 +197,7 @@ namespace SelveVik.Support
             }
             // Runs only after the user confirms with Yes. The Close that follows goes through
             // OnClosing, which shuts down the engine and the application.
-            StringQuoter.Close();
+            ExitHelper.Close();
             Close();
         }
 

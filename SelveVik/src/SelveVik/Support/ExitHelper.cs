@@ -9,7 +9,7 @@ using System.Windows;
 
 namespace SelveVik.Support
 {
-    internal static class StringQuoter
+    internal static class ExitHelper
     {
         /// <summary>Exit is offered where a WPF application runs whose windows it can close.</summary>
         public static bool Possible => Application.Current is not null;
