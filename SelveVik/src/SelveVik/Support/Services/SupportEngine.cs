@@ -240,7 +240,7 @@ namespace SelveVik.Support.Services
 		/// </summary>
 		public void PauseFor(TimeSpan? duration)
 		{
-			pausedUntilUtc = duration.HasValue ? new DateTime?(DateTime.UtcNow + duration.Value) : null;
+			pausedUntilUtc = duration.HasValue ? DateTime.UtcNow + duration.Value : null;
 			Paused = true;
 			CloseSocketAsync();
 		}
@@ -718,7 +718,6 @@ namespace SelveVik.Support.Services
 			{
 				MacroNotice = text;
 			});
-			state = macroState.State;
 			if (state == StringTable.TextEntry271() || state == StringTable.TextEntry254() || state == StringTable.TextEntry270() || state == StringTable.TextEntry272() || state == StringTable.TextEntry268())
 			{
 				Task.Run(async delegate
@@ -787,36 +786,30 @@ namespace SelveVik.Support.Services
 					// A missing or non-numeric registry value falls back to the running OS build.
 					build = (int.TryParse(registryKey?.GetValue(StringTable.TextEntry281()) as string, out int parsed) ? parsed : Environment.OSVersion.Version.Build);
 					name = registryKey?.GetValue(StringTable.TextEntry282()) as string ?? StringTable.TextEntry35();
-					string mapped;
 					if (name == StringTable.TextEntry283())
 					{
-						mapped = StringTable.TextEntry289();
+						name = StringTable.TextEntry289();
 					}
 					else if (name == StringTable.TextEntry284())
 					{
-						mapped = StringTable.TextEntry290();
+						name = StringTable.TextEntry290();
 					}
 					else if (name == StringTable.TextEntry285())
 					{
-						mapped = StringTable.TextEntry290();
+						name = StringTable.TextEntry290();
 					}
 					else if (name == StringTable.TextEntry286())
 					{
-						mapped = StringTable.TextEntry291();
+						name = StringTable.TextEntry291();
 					}
 					else if (name == StringTable.TextEntry287())
 					{
-						mapped = StringTable.TextEntry292();
+						name = StringTable.TextEntry292();
 					}
 					else if (name == StringTable.TextEntry288())
 					{
-						mapped = StringTable.TextEntry293();
+						name = StringTable.TextEntry293();
 					}
-					else
-					{
-						mapped = name;
-					}
-					name = mapped;
 					// Trim strips the edges when a part of the joined text is empty.
 					result = ((name.StartsWith(StringTable.TextEntry294(), StringComparison.Ordinal) ? StringTable.TextEntry297() : ((build >= 22000) ? StringTable.TextEntry296() : StringTable.TextEntry295())) + StringTable.TextEntry298() + name).Trim();
 				}
@@ -857,7 +850,7 @@ namespace SelveVik.Support.Services
 
 		private void RaiseRestarting()
 		{
-			this.Restarting?.Invoke();
+			Restarting?.Invoke();
 		}
 
 		/// <summary>
@@ -891,8 +884,7 @@ namespace SelveVik.Support.Services
 		/// </summary>
 		private void OnDisconnected()
 		{
-			Phase current = Phase;
-			if (current != Phase.Connecting && current != Phase.Ready)
+			if (Phase != Phase.Connecting && Phase != Phase.Ready)
 			{
 				if (Phase == Phase.Requesting)
 				{
