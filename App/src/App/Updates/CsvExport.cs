@@ -85,7 +85,6 @@ public static class CsvExport
     /// </summary>
     public static string GetEventDescription(SessionAuditEntry entry)
     {
-        string description;
         if (IsConnectionEvent(entry))
         {
             // The event name is read as dot-separated segments. Segment 1 equal to GetString72
@@ -126,14 +125,13 @@ public static class CsvExport
             : entry.Event;
         // The GetString91 text depends on Unattended. The GetString93 text appends a formatted
         // duration only when Seconds has a value.
-        description = baseEvent == StringTable.GetString91()
+        return baseEvent == StringTable.GetString91()
             ? entry.Unattended ? StringTable.GetString95() : StringTable.GetString94()
             : baseEvent == StringTable.GetString92()
                 ? StringTable.GetString96()
                 : baseEvent == StringTable.GetString93()
                     ? entry.Seconds is { } seconds ? StringTable.GetString98() + FormatDuration(seconds) : StringTable.GetString97()
                     : entry.Event;
-        return description;
     }
     /// <summary>
     /// Matches exact event names in order. A null Detail becomes GetString41. Several branches
