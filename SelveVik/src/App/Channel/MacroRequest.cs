@@ -10,4 +10,4 @@ namespace App.Channel;
 /// </summary>
 public sealed record MacroRequest(string Name, string TechName, string Description, string Shell, string? ScriptPreview, bool Admin, bool Custom);
 
-public sealed record ChannelState(string State, string Name);
+public sealed record MacroState(string State, string Name);

@@ -10,7 +10,7 @@ namespace App.Chat;
 
 internal static class ElevationHelper
 {
-    public static void RelaunchAsAdministrator(bool elevated)
+    public static void Relaunch(bool elevated)
     {
         if (Environment.ProcessPath is not { } path) return;
         // Explorer starts the program at the user's own level, even from an elevated copy.

@@ -69,8 +69,8 @@ internal sealed class SupportTrayIcon : IDisposable
         menu.Items.Add(new ToolStripSeparator());
 
         var help = new ToolStripMenuItem(StringTable.TextEntry184());
-        help.DropDownItems.Add(StringTable.TextEntry185(), null, (_, _) => ElevationHelper.RelaunchAsAdministrator(true));
-        help.DropDownItems.Add(StringTable.TextEntry186(), null, (_, _) => ElevationHelper.RelaunchAsAdministrator(false));
+        help.DropDownItems.Add(StringTable.TextEntry185(), null, (_, _) => ElevationHelper.Relaunch(true));
+        help.DropDownItems.Add(StringTable.TextEntry186(), null, (_, _) => ElevationHelper.Relaunch(false));
         menu.Items.Add(help);
 
         menu.Items.Add(StringTable.TextEntry187(), null, (_, _) => RenameRequested?.Invoke());

@@ -330,14 +330,14 @@ namespace SelveVik.Support.Services
 		/// </summary>
 		private async Task RunScriptAsync(ScriptRunRequest script, CancellationToken token)
 		{
-			ShowMacroState(new ChannelState(StringTable.TextEntry265(), script.Name));
+			ShowMacroState(new MacroState(StringTable.TextEntry265(), script.Name));
 			MacroRequest request = new MacroRequest(script.Name, TechName, script.Param ?? StringTable.TextEntry35(), script.Shell ?? StringTable.TextEntry35(), script.Script, script.Admin, string.IsNullOrEmpty(script.MacroId));
 			if (!await AskMacroAsync(request))
 			{
-				ShowMacroState(new ChannelState(StringTable.TextEntry254(), script.Name));
+				ShowMacroState(new MacroState(StringTable.TextEntry254(), script.Name));
 				return;
 			}
-			ShowMacroState(new ChannelState(StringTable.TextEntry267(), script.Name));
+			ShowMacroState(new MacroState(StringTable.TextEntry267(), script.Name));
 			string state;
 			try
 			{
@@ -363,7 +363,7 @@ namespace SelveVik.Support.Services
 				FileLogger.LogInfo("script " + script.Name + ": " + ex.Message);
 				state = StringTable.TextEntry268();
 			}
-			ShowMacroState(new ChannelState(state, script.Name));
+			ShowMacroState(new MacroState(state, script.Name));
 		}
 
 		/// <summary>

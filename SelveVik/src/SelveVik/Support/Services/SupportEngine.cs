@@ -675,7 +675,7 @@ namespace SelveVik.Support.Services
 		/// Maps each known state to a table prefix followed by the macro name. Unknown states get
 		/// the default text. Five of the seven states also schedule a clear 12 s later.
 		/// </summary>
-		private void ShowMacroState(global::App.Channel.ChannelState macroState)
+		private void ShowMacroState(global::App.Channel.MacroState macroState)
 		{
 			string text;
 			string state = macroState.State;
